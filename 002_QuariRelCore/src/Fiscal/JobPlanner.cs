@@ -199,11 +199,11 @@ namespace QuariRel.Core.Fiscal
 
             foreach (var line in job.Lines)
             {
-                var department = tables.FindDepartment(line.TaxRate, plan.HasMeal);
+                var department = tables.FindDepartment(line.TaxRate * 100, plan.HasMeal);
                 if (department == null)
                 {
                     var rates = string.Join(", ", tables.AvailableRates().Select(DeviceTables.FormatRate).ToArray());
-                    error = "Cihazda " + DeviceTables.FormatRate(line.TaxRate) + " KDV'li departman yok ("
+                    error = "Cihazda " + DeviceTables.FormatRate(line.TaxRate * 100) + " KDV'li departman yok ("
                         + line.Name + "). Cihazdaki oranlar: " + rates + ".";
                     return null;
                 }
@@ -304,16 +304,6 @@ namespace QuariRel.Core.Fiscal
         {
             return new JobResult { JobId = jobId, Outcome = outcome, Code = code, Message = message };
         }
-    }
-
-    public sealed class DeviceTicketPayment
-    {
-        public int Number { get; set; }
-        public int Type { get; set; }
-        public uint Amount { get; set; }
-        public string ProviderName { get; set; } = string.Empty;
-        public string BankSlipInfo { get; set; } = string.Empty;
-        public string BankSlipInfoXml { get; set; } = string.Empty;
     }
 
     public sealed class BatchCommand
