@@ -114,7 +114,7 @@ namespace QuariRel.Windows
             _loginInvalid = false;
             _api = api;
             Log.Write("ValsavanPos girişi: " + Settings.Username + " / " + Settings.BranchName + ".");
-            // Wake puts an empty action in the queue so Idle returns early and the new login is
+            // Wake puts a null action in the queue so Idle returns early and the new login is
             // used at once.
             Wake();
             return first;
@@ -299,11 +299,11 @@ namespace QuariRel.Windows
 
             switch (result.Outcome)
             {
-                case JobOutcome.Printed:
+                case JobOutcome.Done:
                     SetActivity("Fiş basıldı.", Light.Green);
                     break;
-                case JobOutcome.DeviceError:
-                    // After a device error the connection is dropped so the next step reconnects
+                case JobOutcome.Interrupted:
+                    // After an interruption the connection is dropped so the next step reconnects
                     // from scratch.
                     Session.Disconnect();
                     SetActivity(result.Message, Light.Red);
@@ -311,7 +311,7 @@ namespace QuariRel.Windows
                     break;
                 default:
                     SetActivity(result.Message, Light.Red);
-                    Notify?.Invoke(result.Outcome == JobOutcome.PartiallyPrinted ? "Cihazda yarım fiş" : "Fiş basılamadı", result.Message, true);
+                    Notify?.Invoke(result.Outcome == JobOutcome.NeedsAttention ? "Cihazda yarım fiş" : "Fiş basılamadı", result.Message, true);
                     break;
             }
 
@@ -340,8 +340,8 @@ namespace QuariRel.Windows
 
         private void FlushResults(CancellationToken token)
         {
-            // DeviceError results are left out of the retry, so they are never re-sent from here.
-            foreach (var r in Results.Unreported().Where(r => r.Outcome != JobOutcome.DeviceError))
+            // Interrupted results are left out of the retry, so they are never re-sent from here.
+            foreach (var r in Results.Unreported().Where(r => r.Outcome != JobOutcome.Interrupted))
                 Report(r, token);
         }
 
@@ -578,7 +578,7 @@ namespace QuariRel.Windows
         private void Drain()
         {
             Action action;
-            while (_queue.TryTake(out action)) action();
+            while (_queue.TryTake(out action)) action?.Invoke();
         }
 
         /// <summary>Bekleme sırasında kuyruk işlenir; böylece ayar ekranı ve yeniden bağlantı hemen cevap alır.</summary>
@@ -600,7 +600,7 @@ namespace QuariRel.Windows
             }
         }
 
-        private void Wake() => _queue.Add(() => { });
+        private void Wake() => _queue.Add(null);
 
         private ValsavanPosApi NewApi() => new ValsavanPosApi(Settings.ApiBaseUrl, "Windows · QuariRel v" + Version);
 

@@ -4,7 +4,7 @@ namespace QuariRel.Windows;
 public sealed class AgentStatus
 {
     /// <summary>Üst satır: sunucu bağlantı durumu ("Bağlanıyor… (3. deneme)", "Ayar gerekli").</summary>
-    public string RoxPos { get; set; } = string.Empty;
+    public string ValsavanPos { get; set; } = string.Empty;
 
     /// <summary>POS cihazı durumu, kablosuz + port + son PING yanıtı ("Wi-Fi 192.168.1.20 · 4 ms").</summary>
     public string Device { get; set; } = string.Empty;
