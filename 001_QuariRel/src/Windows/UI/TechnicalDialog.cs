@@ -42,5 +42,6 @@ public sealed class TechnicalDialog : DialogForm
                     : "Cihaz yanıt vermedi: " + host.Session.Device.Describe(code);
             }));
         });
+        AddButton("Kapat", Close);
     }
 }
