@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using QuariRel.Windows;
 using Xunit;
 
@@ -8,11 +9,11 @@ namespace QuariRel.Tests
     public class ScreenJobTests
     {
         [Fact]
-        public void A_device_chosen_in_a_branch_with_two_connects_to_that_one()
+        public async Task A_device_chosen_in_a_branch_with_two_connects_to_that_one()
         {
             using var bench = new AgentBench().Start().Login("sahil");
             AgentBench.WaitFor(() => bench.Host.Status.Device.StartsWith("Panelde 2 kablolu cihaz var"), "seçim isteği");
-            var devices = bench.Host.DevicesAsync().Result;
+            var devices = await bench.Host.DevicesAsync();
             bench.Host.SelectDevice(devices.Single(d => d.Name == "Bar kasası"));
             AgentBench.WaitFor(() => bench.Host.Session.Paired, "bağlantı");
             Assert.Equal("COM3", bench.Host.Session.FoundComPort);
@@ -20,7 +21,7 @@ namespace QuariRel.Tests
         }
 
         [Fact]
-        public void The_technical_override_connects_over_its_port_until_a_device_is_chosen_again()
+        public async Task The_technical_override_connects_over_its_port_until_a_device_is_chosen_again()
         {
             using var bench = new AgentBench().Start().Login();
             AgentBench.WaitFor(() => bench.Host.Session.Paired, "Wi-Fi bağlantısı");
@@ -31,14 +32,14 @@ namespace QuariRel.Tests
             AgentBench.WaitFor(() => bench.Host.Session.FoundComPort == "COM3", "USB bağlantısı");
             AgentBench.WaitFor(() => bench.Host.Status.Device.EndsWith("(USB COM3) — teknik ekrandaki geçici ayar"), "durum satırı");
 
-            bench.Host.SelectDevice(bench.Host.DevicesAsync().Result[0]);
+            bench.Host.SelectDevice((await bench.Host.DevicesAsync())[0]);
             Assert.False(bench.Settings.Override.Enabled);
             Assert.Equal("Wi-Fi 127.0.0.1:7500", bench.Host.CurrentPlan().ToString());
             AgentBench.WaitFor(() => bench.Host.Session.Paired && bench.Host.Session.FoundComPort == "", "Wi-Fi'ye dönüş");
         }
 
         [Fact]
-        public void Signing_out_turns_the_top_line_red()
+        public async Task Signing_out_turns_the_top_line_red()
         {
             using var bench = new AgentBench().Start().Login();
             AgentBench.WaitFor(() => bench.Host.Status.ValsavanPos.StartsWith("Bağlı"), "giriş");
