@@ -180,36 +180,32 @@ namespace GmpSmart
 
         public static uint Echo(uint timeoutMs, out int zNo, out int fNo, out ulong openHandle)
         {
-            Register found = null;
-            var r = Call(timeoutMs, reg => { found = reg; return 0; });
-            zNo = found?.ZNo ?? 0;
-            fNo = found?.FNo ?? 0;
-            openHandle = found?.Ticket?.Handle ?? 0;
+            var r = Read(timeoutMs, out var reg);
+            zNo = reg?.ZNo ?? 0;
+            fNo = reg?.FNo ?? 0;
+            openHandle = reg?.Ticket?.Handle ?? 0;
             return r;
         }
 
         public static uint ReadTables(uint timeoutMs, out List<int> taxRates, out List<Department> departments)
         {
-            Register found = null;
-            var r = Call(timeoutMs, reg => { found = reg; return 0; });
-            taxRates = found?.TaxRates ?? new List<int>();
-            departments = found?.Departments ?? new List<Department>();
+            var r = Read(timeoutMs, out var reg);
+            taxRates = reg?.TaxRates ?? new List<int>();
+            departments = reg?.Departments ?? new List<Department>();
             return r;
         }
 
         public static uint ReadApps(uint timeoutMs, bool meal, out List<App> apps)
         {
-            Register found = null;
-            var r = Call(timeoutMs, reg => { found = reg; return 0; });
-            apps = (meal ? found?.MealApps : found?.BankApps) ?? new List<App>();
+            var r = Read(timeoutMs, out var reg);
+            apps = (meal ? reg?.MealApps : reg?.BankApps) ?? new List<App>();
             return r;
         }
 
         public static uint GetCurrentHandle(uint timeoutMs, out ulong handle)
         {
-            ulong open = 0;
-            var r = Call(timeoutMs, reg => { open = reg.Ticket?.Handle ?? 0; return 0; });
-            handle = open;
+            var r = Read(timeoutMs, out var reg);
+            handle = reg?.Ticket?.Handle ?? 0;
             return r;
         }
 
@@ -346,6 +342,15 @@ namespace GmpSmart
         }
 
         // ------------------------------------------------------------------ plumbing
+
+        /// <summary>The register as one command finds it; null when the command was not answered.</summary>
+        private static uint Read(uint timeoutMs, out Register register)
+        {
+            Register found = null;
+            var r = Call(timeoutMs, reg => { found = reg; return 0; });
+            register = found;
+            return r;
+        }
 
         private static uint Advance(ulong handle, uint timeoutMs, uint flags) =>
             OnTicket(handle, timeoutMs, true, (reg, t) =>
