@@ -5,8 +5,9 @@
 //
 // The data folder holds panel.json (tenants, their users, branches and wired devices, the runner config,
 // wired on/off; read on each request, so an edit takes effect at once), jobs/ (the inbox: each *.json is
-// handed out once, oldest first, then moved to jobs/sent/) and results/ (each report is saved as
-// <jobId>.json and one line is printed). Sessions live in memory: a restart signs everyone out.
+// handed out once, oldest first, then moved to jobs/sent/; an interrupted one goes back to jobs/) and
+// results/ (each report is saved as <jobId>.json and one line is printed). Sessions live in memory: a
+// restart signs everyone out.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,6 +27,9 @@ namespace ValsavanPosStub
         /// <summary>Issued bearer tokens: tenant host, username and branch id.</summary>
         private readonly Dictionary<string, (string Tenant, string User, string Branch)> _sessions =
             new Dictionary<string, (string, string, string)>();
+
+        /// <summary>Handed-out job ids and the inbox file each came from, for an interrupted report.</summary>
+        private readonly Dictionary<string, string> _handedOut = new Dictionary<string, string>();
 
         public PanelServer(string folder, string prefix)
         {
@@ -144,6 +148,13 @@ namespace ValsavanPosStub
                 File.WriteAllText(Path.Combine(_folder, "results", jobId + ".json"), body.ToString(), Encoding.UTF8);
                 Console.WriteLine("Sonuç {0} ({1}): {2} — {3} (Z {4} / Fiş {5})",
                     jobId, body["serial"], body["outcome"], body["message"], body["zNo"], body["fNo"]);
+                if ((string)body["outcome"] == "interrupted" && jobId != null && _handedOut.TryGetValue(jobId, out var name)
+                    && File.Exists(Path.Combine(_folder, "jobs", "sent", name)))
+                {
+                    // The job was not finished: back to the inbox, so the next poll hands it out again.
+                    File.Move(Path.Combine(_folder, "jobs", "sent", name), Path.Combine(_folder, "jobs", name));
+                    Console.WriteLine("İş yeniden kuyrukta: " + name);
+                }
                 return (200, new JObject());
             }
             return Error(404, "Bilinmeyen adres: " + path);
@@ -161,6 +172,7 @@ namespace ValsavanPosStub
                 var sent = Path.Combine(inbox.FullName, "sent", file.Name);
                 File.Delete(sent);
                 file.MoveTo(sent);
+                if ((string)job["jobId"] != null) _handedOut[(string)job["jobId"]] = file.Name;
                 Console.WriteLine("İş verildi: " + file.Name + " → " + serial);
                 return job;
             }
