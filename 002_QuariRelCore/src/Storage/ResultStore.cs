@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using QuariRel.Core.Fiscal;
+using QuariRel.Core.Util;
 
 namespace QuariRel.Core.Storage
 {
@@ -131,16 +132,7 @@ namespace QuariRel.Core.Storage
         /// </summary>
         private void Write()
         {
-            string tmp = _path + ".tmp";
-            File.WriteAllText(tmp, JsonConvert.SerializeObject(_state));
-            if (File.Exists(_path))
-            {
-                File.Replace(tmp, _path, null);
-            }
-            else
-            {
-                File.Move(tmp, _path);
-            }
+            AtomicFile.WriteAllText(_path, JsonConvert.SerializeObject(_state));
         }
     }
 }
