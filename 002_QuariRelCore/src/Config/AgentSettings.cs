@@ -59,7 +59,17 @@ namespace QuariRel.Core.Config
 
         public void Save()
         {
-            AtomicFile.WriteAllText(FilePath, JsonConvert.SerializeObject(this, Formatting.Indented));
+            string path = FilePath;
+            string tmp = path + ".tmp";
+            File.WriteAllText(tmp, JsonConvert.SerializeObject(this, Formatting.Indented));
+            if (File.Exists(path))
+            {
+                File.Replace(tmp, path, null);
+            }
+            else
+            {
+                File.Move(tmp, path);
+            }
         }
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Newtonsoft.Json;
-using QuariRel.Core.Util;
 
 namespace QuariRel.Core.Storage
 {
@@ -63,7 +62,18 @@ namespace QuariRel.Core.Storage
             // well.
             progress.UpdatedUtc = DateTime.UtcNow;
             // yarı yazılmış dosya diye bir şey olmasın - atomik değiştir
-            AtomicFile.WriteAllText(_path, JsonConvert.SerializeObject(progress, Formatting.Indented));
+            string tmp = _path + ".tmp";
+            File.WriteAllText(tmp, JsonConvert.SerializeObject(progress, Formatting.Indented));
+            // File.Replace needs an existing target, so the very first save uses Move instead. A
+            // stray .tmp left by a crash is overwritten by the next Save.
+            if (File.Exists(_path))
+            {
+                File.Replace(tmp, _path, null);
+            }
+            else
+            {
+                File.Move(tmp, _path);
+            }
         }
 
         public void Clear()

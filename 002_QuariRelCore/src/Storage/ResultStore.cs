@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using QuariRel.Core.Fiscal;
-using QuariRel.Core.Util;
 
 namespace QuariRel.Core.Storage
 {
@@ -132,7 +131,16 @@ namespace QuariRel.Core.Storage
         /// </summary>
         private void Write()
         {
-            AtomicFile.WriteAllText(_path, JsonConvert.SerializeObject(_state));
+            string tmp = _path + ".tmp";
+            File.WriteAllText(tmp, JsonConvert.SerializeObject(_state));
+            if (File.Exists(_path))
+            {
+                File.Replace(tmp, _path, null);
+            }
+            else
+            {
+                File.Move(tmp, _path);
+            }
         }
     }
 }
