@@ -85,7 +85,7 @@ namespace QuariRel.Tests
         }
     }
 
-    /// <summary>Passes every call to the register, but answers a scripted code in place of the next ItemSale or Payment.</summary>
+    /// <summary>Passes every call to the register, but answers a scripted code in place of the next ItemSale, Payment or GetTicket.</summary>
     internal sealed class ScriptedDevice : IFiscalDevice
     {
         private readonly IFiscalDevice _device;
@@ -143,7 +143,14 @@ namespace QuariRel.Tests
         public uint PrintUserMessages(ulong handle, IList<string> lines, out DeviceTicket ticket) => _device.PrintUserMessages(handle, lines, out ticket);
         public uint PrintMF(ulong handle, int timeoutMs) => _device.PrintMF(handle, timeoutMs);
         public uint Close(ulong handle, out int zNo, out int fNo, out int ejNo) => _device.Close(handle, out zNo, out fNo, out ejNo);
-        public uint GetTicket(ulong handle, out DeviceTicket ticket) => _device.GetTicket(handle, out ticket);
+        public uint GetTicket(ulong handle, out DeviceTicket ticket)
+        {
+            DeviceTicket t = null;
+            var r = Go("GetTicket", () => _device.GetTicket(handle, out t));
+            ticket = r == 0 ? t : null;
+            return r;
+        }
+
         public string Describe(uint code) => _device.Describe(code);
     }
 }

@@ -151,6 +151,19 @@ namespace QuariRel.Tests
         }
 
         [Fact]
+        public void A_payment_lost_with_the_handle_is_not_sent_again_while_the_ticket_cannot_be_read()
+        {
+            using var bench = new RegisterBench(scripted: true);
+            bench.Connect();
+            bench.Scripted.Script.Add(("Payment", true, 2317));
+            bench.OnStatus = s => { if (s.StartsWith("Nakit ödeme")) bench.Scripted.Script.Add(("GetTicket", false, FiscalCodes.DllTimeout)); };
+            var result = bench.Run(Cash);
+            Assert.Equal(JobOutcome.Interrupted, result.Outcome);
+            Assert.Equal(1, bench.Scripted.Payments);
+            Assert.Equal("n1", bench.Journal.Load().JobId);
+        }
+
+        [Fact]
         public void A_busy_register_is_waited_out_and_the_payment_goes_once()
         {
             using var bench = new RegisterBench(scripted: true);

@@ -645,7 +645,9 @@ namespace QuariRel.Core.Fiscal
                     run.Handle = restarted;
                     run.Progress.Handle = restarted;
                     _journal.Save(run.Progress);
-                    if (Refresh(run) && (run.Ticket.Payments.Count > paymentsBefore || run.Ticket.TotalPayment > paidBefore))
+                    // Without a readable ticket the payment may have been taken: it is not sent again.
+                    if (!Refresh(run)) return Step.Interrupted;
+                    if (run.Ticket.Payments.Count > paymentsBefore || run.Ticket.TotalPayment > paidBefore)
                         return Step.Ok;
                     // The ticket showed no payment after the restart, so the payment is sent again
                     // on the new handle.
