@@ -29,6 +29,28 @@ namespace QuariRel.Tests
         }
 
         [Fact]
+        public void A_panel_device_without_port_or_baud_rate_keeps_the_defaults()
+        {
+            using var bench = new AgentBench();
+            bench.Panel.EditPanel(p => { var d = p["tenants"][0]["branches"][0]["devices"][0]; d["port"] = 0; d["baudRate"] = 0; });
+            bench.Start().Login();
+            bench.Panel.Queue("nakit-satis", "p0");
+            AgentBench.WaitFor(() => (string)bench.Panel.Result("p0")?["outcome"] == "done", "basılan fiş");
+            Assert.Equal((7500, 115200), (bench.Settings.DevicePort, bench.Settings.DeviceBaudRate));
+        }
+
+        [Fact]
+        public void A_job_that_cannot_be_read_is_reported_failed()
+        {
+            using var bench = new AgentBench().Start().Login();
+            File.WriteAllText(Path.Combine(bench.Panel.Dir, "jobs", "b1.json"),
+                @"{""jobId"":""b1"",""items"":[{""title"":""Su"",""unitAmount"":1e30,""taxRate"":1}]}");
+            AgentBench.WaitFor(() => bench.Panel.Result("b1") != null, "okunamayan işin bildirimi");
+            Assert.Equal("failed", (string)bench.Panel.Result("b1")["outcome"]);
+            Assert.Equal(0, Receipts(bench));
+        }
+
+        [Fact]
         public void A_job_id_seen_before_is_reported_again_and_not_printed()
         {
             using var bench = new AgentBench().Start().Login();

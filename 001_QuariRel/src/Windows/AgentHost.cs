@@ -112,7 +112,10 @@ namespace QuariRel.Windows
             Settings.Save();
             // Clearing the flag lets Step leave its red "login invalid" branch on the next pass.
             _loginInvalid = false;
+            var old = _api;
             _api = api;
+            // The old client is disposed on the worker thread, once no call of its is running.
+            if (old != null) _queue.Add(old.Dispose);
             Log.Write("ValsavanPos girişi: " + Settings.Username + " / " + Settings.BranchName + ".");
             // Wake puts a null action in the queue so Idle returns early and the new login is
             // used at once.
@@ -190,7 +193,8 @@ namespace QuariRel.Windows
                     Log.Write("Beklenmeyen hata: " + ex);
                     // A short pause keeps a repeating fault from spinning the loop and flooding
                     // the log.
-                    Idle(10);
+                    try { Idle(10); }
+                    catch (OperationCanceledException) { break; }
                 }
             }
         }
@@ -268,7 +272,16 @@ namespace QuariRel.Windows
         {
             FiscalJob job;
             try { job = FiscalJob.Parse(json); }
-            catch (Exception ex) { Log.Write("İş okunamadı: " + ex.Message); return; }
+            catch (Exception ex)
+            {
+                Log.Write("İş okunamadı: " + ex.Message);
+                // A job with an id is reported failed, so the server does not hand it out again;
+                // without one the next poll waits.
+                var id = (string)(JToken.Parse(json) as JObject)?["jobId"];
+                if (string.IsNullOrEmpty(id)) Idle(15);
+                else Finish(JobResult.Fail(id, 0, "İş okunamadı: " + ex.Message), fromApi: true);
+                return;
+            }
 
             // A job already in the result store is never printed again; the stored result is
             // reported once more.
@@ -481,16 +494,18 @@ namespace QuariRel.Windows
             // Updates with no serial are ignored; baud rate is not compared, so a change in it
             // alone has no effect.
             if (device == null || device.Serial.Length == 0) return;
+            // A port or baud rate of zero or less is read as the default, as SelectDevice does.
+            var port = device.Port > 0 ? device.Port : 7500;
             if (device.Connection == Settings.DeviceConnection && device.Ip == Settings.DeviceIp &&
-                device.Port == Settings.DevicePort && device.ComPort == Settings.DeviceComPort)
+                port == Settings.DevicePort && device.ComPort == Settings.DeviceComPort)
                 return;
             Log.Write(string.Format("Panelde bağlantı ayarı değişti: {0} {1}:{2} {3}.",
-                device.Connection, device.Ip, device.Port, device.ComPort));
+                device.Connection, device.Ip, port, device.ComPort));
             Settings.DeviceConnection = device.Connection;
             Settings.DeviceComPort = device.ComPort;
             Settings.DeviceIp = device.Ip;
-            Settings.DevicePort = device.Port;
-            Settings.DeviceBaudRate = device.BaudRate;
+            Settings.DevicePort = port;
+            Settings.DeviceBaudRate = device.BaudRate > 0 ? device.BaudRate : 115200;
             ClearOverride("panelde bağlantı değişti");
             Settings.Save();
             Session.Disconnect();
