@@ -150,16 +150,21 @@ namespace QuariRel.Tests
             Assert.Contains("Ödeme yanıtı gecikti; ödeme cihazdan doğrulandı.", result.Notes);
         }
 
-        [Fact]
-        public void A_payment_lost_with_the_handle_is_not_sent_again_while_the_ticket_cannot_be_read()
+        [Theory]
+        [InlineData("ItemSale", "Ürün 1/1")]
+        [InlineData("Payment", "Nakit ödeme")]
+        public void A_command_lost_with_the_handle_is_not_sent_again_while_the_ticket_cannot_be_read(string command, string status)
         {
             using var bench = new RegisterBench(scripted: true);
+            bench.Options.BatchSize = 0;
             bench.Connect();
-            bench.Scripted.Script.Add(("Payment", true, 2317));
-            bench.OnStatus = s => { if (s.StartsWith("Nakit ödeme")) bench.Scripted.Script.Add(("GetTicket", false, FiscalCodes.DllTimeout)); };
+            bench.Scripted.Script.Add((command, true, 2317));
+            bench.OnStatus = s => { if (s.StartsWith(status)) bench.Scripted.Script.Add(("GetTicket", false, FiscalCodes.DllTimeout)); };
             var result = bench.Run(Cash);
             Assert.Equal(JobOutcome.Interrupted, result.Outcome);
-            Assert.Equal(1, bench.Scripted.Payments);
+            var ticket = bench.Read().Ticket;
+            Assert.Single(ticket.Items);
+            Assert.True(ticket.Payments.Count <= 1);
             Assert.Equal("n1", bench.Journal.Load().JobId);
         }
 

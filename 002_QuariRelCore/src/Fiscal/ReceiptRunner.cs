@@ -568,7 +568,9 @@ namespace QuariRel.Core.Fiscal
                         run.Progress.Handle = restarted;
                         _journal.Save(run.Progress);
                         run.Notes.Add("Cihaz yeniden başladı; fiş yeni numarayla sürdürüldü.");
-                        if (applied != null && Refresh(run) && applied(run.Ticket)) return Step.Ok;
+                        // Without a readable ticket the command may have run: it is not sent again.
+                        if (applied != null && !Refresh(run)) return Step.Interrupted;
+                        if (applied != null && applied(run.Ticket)) return Step.Ok;
                         continue;
                     }
                     run.LastCode = start;
