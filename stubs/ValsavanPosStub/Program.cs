@@ -86,8 +86,12 @@ namespace ValsavanPosStub
             var bytes = Encoding.UTF8.GetBytes(reply.ToString());
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json; charset=utf-8";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+            catch (IOException) { }   // the client went away (a cancelled request) before the answer
         }
 
         private (int, JToken) Login(JObject panel, JObject body)
