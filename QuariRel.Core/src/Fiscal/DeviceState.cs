@@ -47,10 +47,10 @@ namespace QuariRel.Core.Fiscal
             // İstenirse aynı orandaki yemek kartı departmanı öne alınır.
             if (preferMealVoucher)
             {
-                DeviceDepartment mealPlain = candidates.FirstOrDefault(d => d.MealVoucher);
-                if (mealPlain != null)
+                DeviceDepartment meal = candidates.FirstOrDefault(d => d.MealVoucher);
+                if (meal != null)
                 {
-                    return mealPlain;
+                    return meal;
                 }
             }
 
@@ -228,7 +228,7 @@ namespace QuariRel.Core.Fiscal
                 return code != DllPortNotOpen && code != DllBusy && code != DllPairingRequired;
             }
             return
-                code == 2314 || code == 2318 || code == 2319 ||
+                code == Gmp3Timeout || code == 2318 || code == 2319 ||
                 (code >= 2322 && code <= 2325) ||
                 code == 2340 ||
                 (code >= 2342 && code <= 2344);

@@ -21,8 +21,7 @@ namespace QuariRel.Core.Fiscal
         private readonly Func<string> _deviceSerial;
 
         /// <summary>
-        /// Applies to the payment poll below, which compares its counter with the literal 10 rather
-        /// than this constant. Keep the two values equal.
+        /// How many unreachable reads in a row end the payment poll below.
         /// </summary>
         private const int UnreachableGiveUpPolls = 10; // ~30 s of failed polls => the link really is gone
 
@@ -41,8 +40,8 @@ namespace QuariRel.Core.Fiscal
         {
             // The job is checked against the serial of the device now connected, before any
             // command is sent. A mismatch fails the job without touching the device.
-            var mismatch = JobPlanner.Validate(job, _deviceSerial());
-            if (mismatch != null) return JobResult.Fail(job.JobId, 0, mismatch, JobOutcome.Failed);
+            var validationError = JobPlanner.Validate(job, _deviceSerial());
+            if (validationError != null) return JobResult.Fail(job.JobId, 0, validationError, JobOutcome.Failed);
 
             // A cancel job needs no tables and no plan; it only voids whatever ticket is open.
             if (job.Kind == "cancel") return CancelOpenTicket(job.JobId, token);
@@ -105,16 +104,16 @@ namespace QuariRel.Core.Fiscal
         /// ExecPayment's give-up counter uses them.
         /// </summary>
         private static bool IsUnreachable(uint code)
-            => FiscalCodes.NeedsReconnect(code) || code == 61443 || code == 61467 || code == 61447;
+            => FiscalCodes.NeedsReconnect(code) || code == FiscalCodes.DllTimeout || code == FiscalCodes.DllAckNotReceived || code == FiscalCodes.DllDataRecvError;
 
         /// Asks the device for an open ticket. A freshly started one is closed again right away, so
         /// handle 0 means that no ticket was open.
         private uint ProbeOpenTicket(out ulong handle)
         {
             var result = _device.Start(out handle);
-            // Result 2080 with a nonzero handle means a ticket was already open on the device;
+            // AlreadyDone with a nonzero handle means a ticket was already open on the device;
             // that handle is reported as the open ticket.
-            if (result == 2080 && handle != 0) return 0;
+            if (result == FiscalCodes.AlreadyDone && handle != 0) return 0;
             if (result == 0)
             {
                 // Start succeeded, so the probe itself opened a new ticket. It is closed again at
@@ -196,9 +195,9 @@ namespace QuariRel.Core.Fiscal
         private Step StartTicket(Run run)
         {
             var result = _device.Start(out var handle);
-            // 2080 with a handle is taken as an already open ticket; Fresh stays false so that the
-            // caller checks it.
-            if (result == 0 || result == 2080)
+            // AlreadyDone with a handle is taken as an already open ticket; Fresh stays false so
+            // that the caller checks it.
+            if (result == 0 || result == FiscalCodes.AlreadyDone)
             {
                 run.Handle = handle;
                 run.Fresh = result == 0;
@@ -268,7 +267,7 @@ namespace QuariRel.Core.Fiscal
                 Save(run, "baslik");
                 // Marks the header bit locally, so the in-memory ticket agrees with the device
                 // without another read.
-                run.Ticket.TransactionFlags |= 0x00020000;
+                run.Ticket.TransactionFlags |= DeviceTicket.FlagHeaderPrinted;
                 // The header is in: the items may still go out batched behind it.
                 batched = SendBatched(run);
                 if (batched != Step.Ok) return Finish(run, batched, "Ürünler");
@@ -289,9 +288,9 @@ namespace QuariRel.Core.Fiscal
                 if (step != Step.Ok)
                 {
                     if (step == Step.Interrupted) return Finish(run, step, "Ürün");
-                    // 2067 is treated as the legal limit for a receipt; the message tells the user
-                    // to resend as an invoice.
-                    if (run.LastCode == 2067)
+                    // ReceiptLimitExceeded is treated as the legal limit for a receipt; the message
+                    // tells the user to resend as an invoice.
+                    if (run.LastCode == FiscalCodes.ReceiptLimitExceeded)
                         return Abort(run, "Yasal fiş limiti aşıldı; cari seçilip fatura olarak gönderilmeli.");
                     return Abort(run, $"{item.Name} cihaza gönderilemedi: {_device.Describe(run.LastCode)}");
                 }
@@ -402,11 +401,12 @@ namespace QuariRel.Core.Fiscal
                 if (step == Step.Interrupted) return Finish(run, step, "Ödeme");
                 if (step == Step.Failed)
                 {
-                    // 2085 and 2086 show the device's own payment error text when it has one. 2119
-                    // is treated as the meal card limit being exceeded.
-                    string reason = run.LastCode == 2085 || run.LastCode == 2086
+                    // An unsuccessful payment shows the device's own payment error text when it has
+                    // one. A meal voucher payment error is treated as the meal card limit being
+                    // exceeded.
+                    string reason = run.LastCode == FiscalCodes.PaymentNotSuccessful || run.LastCode == FiscalCodes.PaymentNotSuccessfulWithMessage
                         ? "Ödeme alınamadı" + ((run.Ticket?.LastPaymentError.Length ?? 0) > 0 ? ": " + run.Ticket.LastPaymentError : ".")
-                        : run.LastCode == 2119
+                        : run.LastCode == FiscalCodes.MealVoucherPayment
                             ? "Yemek kartıyla ödenebilecek tutar aşıldı (departman yemek çekine açık değil)."
                             : "Ödeme alınamadı: " + _device.Describe(run.LastCode);
                     return Abort(run, reason);
@@ -478,9 +478,10 @@ namespace QuariRel.Core.Fiscal
             // done instead of printing it again.
             Save(run, "kapatiliyor");
             var close = _device.Close(run.Handle, out int z, out int f, out int ej);
-            // 2341 and 2317 after Close are not added as notes; the ticket already printed.
+            // NoHandle and InvalidHandle after Close are not added as notes; the ticket already
+            // printed.
             if (close == 0) { if (z > 0) result.ZNo = z; if (f > 0) result.FNo = f; if (ej > 0) result.EJNo = ej; }
-            else if (close != 2341 && close != 2317)
+            else if (close != FiscalCodes.NoHandle && close != FiscalCodes.InvalidHandle)
                 result.Notes.Add("Fiş kapatma yanıtı: " + _device.Describe(close));
 
             _journal.Clear();
@@ -499,11 +500,7 @@ namespace QuariRel.Core.Fiscal
                 TaxNo = job.Customer?.TaxNo ?? string.Empty
             };
             _host.Status("Fatura bilgisi gönderiliyor…");
-            return Exec(run, "Fatura bilgisi", () =>
-            {
-                var r = _device.SetInvoice(run.Handle, invoice, out var t);
-                return r;
-            }, null, allowAlready: true);
+            return Exec(run, "Fatura bilgisi", () => _device.SetInvoice(run.Handle, invoice, out _), null, allowAlready: true);
         }
 
         // --------------------------------------------------------- command + response loops
@@ -523,18 +520,17 @@ namespace QuariRel.Core.Fiscal
                 var r = command();
                 run.LastCode = r;
 
-                // 2080 and 2078 count as success only for idempotent steps such as header, totals
-                // and MF. In those steps a repeat that says the step was already done means it was
-                // applied.
-                if (r == 0 || (allowAlready && (r == 2080 || r == 2078)))
+                // AlreadyDone and TicketHeaderAlreadyPrinted count as success only for idempotent
+                // steps such as header, totals and MF. In those steps a repeat that says the step was
+                // already done means it was applied.
+                if (r == 0 || (allowAlready && (r == FiscalCodes.AlreadyDone || r == FiscalCodes.TicketHeaderAlreadyPrinted)))
                     return Step.Ok;
 
                 _host.Log($"{what}: {r} {_device.Describe(r)}");
 
-                // Code 32 is treated as paper out. The step waits in 3 s steps until paperUntil,
-                // with no time limit when mustFinish is set, and the note is added once per
-                // command.
-                if (r == 32)
+                // Paper out: the step waits in 3 s steps until paperUntil, with no time limit when
+                // mustFinish is set, and the note is added once per command.
+                if (r == FiscalCodes.NoPaper)
                 {
                     if (!paperNoted) { run.Notes.Add("Kağıt bitti; kağıt takıldıktan sonra fiş devam etti."); paperNoted = true; }
                     _host.Status("Kağıt bitti — cihaza kağıt takın.");
@@ -545,9 +541,9 @@ namespace QuariRel.Core.Fiscal
                     continue;
                 }
 
-                // Code 61468 is treated as the device being busy. The step waits in 2 s steps, and
-                // the busy window does not apply when mustFinish is set.
-                if (r == 61468)
+                // The device is busy: the step waits in 2 s steps, and the busy window does not apply
+                // when mustFinish is set.
+                if (r == FiscalCodes.DllBusy)
                 {
                     _host.Status("Cihaz meşgul (menüde olabilir) — ana ekrana dönün.");
                     if (DateTime.UtcNow > busyUntil && !mustFinish) return Step.Failed;
@@ -555,14 +551,14 @@ namespace QuariRel.Core.Fiscal
                     continue;
                 }
 
-                // Code 2317 is treated as the device losing its connection state. The new handle
+                // An invalid handle means the device lost its connection state. The new handle
                 // is journalled before anything else, so a restart resumes under the right handle.
-                if (r == 2317)
+                if (r == FiscalCodes.InvalidHandle)
                 {
                     // The device lost the connection state: start again and carry on with the handle
                     // it hands back.
                     uint start = _device.Start(out ulong restarted);
-                    if ((start == 0 || start == 2080) && restarted != 0)
+                    if ((start == 0 || start == FiscalCodes.AlreadyDone) && restarted != 0)
                     {
                         run.Handle = restarted;
                         run.Progress.Handle = restarted;
@@ -627,8 +623,8 @@ namespace QuariRel.Core.Fiscal
 
                 _host.Log($"Ödeme: {r} {_device.Describe(r)}");
                 // While the device is busy, the payment is resent only inside the BusyRetrySeconds
-                // window. After the window, 61468 falls through to the checks below.
-                if (r == 61468 && DateTime.UtcNow < until)
+                // window. After the window, DllBusy falls through to the checks below.
+                if (r == FiscalCodes.DllBusy && DateTime.UtcNow < until)
                 {
                     _host.Status("Cihaz meşgul — ana ekrana dönün.");
                     if (!_host.Wait(2000, run.Token)) return Step.Interrupted;
@@ -636,10 +632,10 @@ namespace QuariRel.Core.Fiscal
                 }
 
                 // Re-dial and ask the device what it actually did.
-                if (r == 2317)
+                if (r == FiscalCodes.InvalidHandle)
                 {
                     uint start = _device.Start(out ulong restarted);
-                    if ((start != 0 && start != 2080) || restarted == 0)
+                    if ((start != 0 && start != FiscalCodes.AlreadyDone) || restarted == 0)
                     {
                         run.LastCode = start;
                         return Step.Interrupted;
@@ -673,7 +669,7 @@ namespace QuariRel.Core.Fiscal
                                 return Step.Ok;
                             }
                         }
-                        else if (IsUnreachable(run.LastCode) && ++unreachable >= 10)
+                        else if (IsUnreachable(run.LastCode) && ++unreachable >= UnreachableGiveUpPolls)
                             return Step.Interrupted;
                         _host.Status(unreachable == 0
                             ? "Ödeme cihazda sürüyor — kart / ödeme cevabı bekleniyor…"
@@ -725,11 +721,11 @@ namespace QuariRel.Core.Fiscal
         {
             // The ticket must be read first, because payments are voided by their device index.
             if (!Refresh(run)) return false;
-            // The ticket is past the before-MF step. 2357 is set as the code returned to the
-            // caller, and nothing is voided.
+            // The ticket is past the before-MF step. PaymentCanNotVoid is set as the code returned
+            // to the caller, and nothing is voided.
             if (run.Ticket.BeforeMfPrinted)
             {
-                run.LastCode = 2357;
+                run.LastCode = FiscalCodes.PaymentCanNotVoid;
                 return false;
             }
 
@@ -745,8 +741,8 @@ namespace QuariRel.Core.Fiscal
             _host.Status("Fiş iptal ediliyor…");
             var result = _device.VoidAll(run.Handle, out _);
             run.LastCode = result;
-            // 2358 from VoidAll is accepted as success and the ticket is still closed.
-            if (result != 0 && result != 2358) return false;
+            // NoTicketToVoid from VoidAll is accepted as success and the ticket is still closed.
+            if (result != 0 && result != FiscalCodes.NoTicketToVoid) return false;
             _device.Close(run.Handle, out _, out _, out _);
             return true;
         }
@@ -871,9 +867,9 @@ namespace QuariRel.Core.Fiscal
                     Save(run, "urunler");
                     continue;
                 }
-                // 65025 means the batch was never sent, so going on item by item is safe without
-                // reading the ticket.
-                if (result == 65025)
+                // BatchNotSent means the batch was never sent, so going on item by item is safe
+                // without reading the ticket.
+                if (result == FiscalCodes.BatchNotSent)
                 {
                     _host.Log("Toplu gönderim hazırlanamadı; ürünler tek tek gönderiliyor.");
                     return Step.Ok;
@@ -896,13 +892,13 @@ namespace QuariRel.Core.Fiscal
         {
             var result = _device.GetTicket(run.Handle, out var ticket);
             if (result == 0 && ticket != null) { run.Ticket = ticket; return true; }
-            // Code 2317 on a read: Start is sent again and the read is tried once more under the
-            // new handle, which is journalled when the run has progress.
-            if (result == 2317)
+            // An invalid handle on a read: Start is sent again and the read is tried once more
+            // under the new handle, which is journalled when the run has progress.
+            if (result == FiscalCodes.InvalidHandle)
             {
                 // Start again and read the ticket under the handle the device hands back.
                 uint start = _device.Start(out ulong restarted);
-                if ((start == 0 || start == 2080) && restarted != 0)
+                if ((start == 0 || start == FiscalCodes.AlreadyDone) && restarted != 0)
                 {
                     run.Handle = restarted;
                     if (run.Progress != null)
@@ -927,7 +923,7 @@ namespace QuariRel.Core.Fiscal
             {
                 if (Refresh(run)) return true;
                 if (DateTime.UtcNow > until) return false;
-                _host.Status(run.LastCode == 61468
+                _host.Status(run.LastCode == FiscalCodes.DllBusy
                     ? "Cihaz meşgul (fiş / banka slibi basıyor olabilir) — bekleniyor…"
                     : "Cihaza ulaşılamıyor — kablo / ağ bağlantısını kontrol edin.");
             } while (_host.Wait(3000, run.Token));
@@ -961,10 +957,10 @@ namespace QuariRel.Core.Fiscal
         private PaymentApp FindMealApp(JobPayment payment, out string error)
         {
             error = null;
-            var echo = _device.ReadMealApps(out var apps);
-            if (echo != 0 || apps.Count == 0)
+            var result = _device.ReadMealApps(out var apps);
+            if (result != 0 || apps.Count == 0)
             {
-                error = "Cihazda yemek kartı uygulaması yok" + (echo != 0 ? ": " + _device.Describe(echo) : ".");
+                error = "Cihazda yemek kartı uygulaması yok" + (result != 0 ? ": " + _device.Describe(result) : ".");
                 return null;
             }
 
