@@ -255,7 +255,7 @@ namespace QuariRel.Core.Fiscal
         public static string Money(long kurus)
         {
             // Amounts are kept in kuruş; 123456 prints as "1.234,56 TL" in tr-TR format.
-            return ((decimal)kurus / 100m).ToString("N2", CultureInfo.GetCultureInfo("tr-TR")) + " TL";
+            return (kurus / 100m).ToString("N2", CultureInfo.GetCultureInfo("tr-TR")) + " TL";
         }
 
         private static string Cut(string value)

@@ -268,7 +268,7 @@ namespace QuariRel.Windows
             if (reply.NextPollSeconds > 0) Idle(reply.NextPollSeconds);
         }
 
-        private void RunJob(String json, CancellationToken token)
+        private void RunJob(string json, CancellationToken token)
         {
             FiscalJob job;
             try { job = FiscalJob.Parse(json); }
@@ -455,8 +455,7 @@ namespace QuariRel.Windows
             // The register is pinged at most every 30 seconds, and only while idle between polls.
             if ((DateTime.UtcNow - _lastEcho).TotalSeconds < 30) return;
             _lastEcho = DateTime.UtcNow;
-            EchoInfo info;
-            var code = Session.Device.Echo(out info);
+            var code = Session.Device.Echo(out _);
             if (code != 0)
             {
                 Log.Write("Cihaz yanıt vermiyor: " + Session.Device.Describe(code));
@@ -541,7 +540,7 @@ namespace QuariRel.Windows
                     ["paired"] = Session.Paired,
                     ["brand"] = id.Brand, ["model"] = id.Model, ["serial"] = id.Serial,
                     ["version"] = id.Version, ["hashExpireDate"] = id.HashExpireDate,
-                    ["connection"] = (Session.Plan?.ToString()) ?? string.Empty,
+                    ["connection"] = Session.Plan?.ToString() ?? string.Empty,
                     ["comPort"] = Session.FoundComPort, ["zNo"] = t.ZNo,
                     ["taxRates"] = new JArray(t.AvailableRates()),
                     ["departments"] = new JArray(t.Departments.Select(d => new JObject
