@@ -69,6 +69,7 @@ public sealed class TrayApp : ApplicationContext
     {
         _icon.Visible = false;
         _icon.Dispose();
+        _window.Dispose();
         ExitThread();
     }
 }
